@@ -160,6 +160,24 @@ namespace ZephyrPassives
         [HarmonyPatch(typeof(BattleUnitPlayer.BattleStat), nameof(BattleUnitPlayer.BattleStat.SetXP))]
         private static class SetXpPatch
         {
+            // 열혈: 가장 안쪽 범위의 첫 XP 증가분에만 배수를 곱한다.
+            private static void Prefix(BattleUnitPlayer.BattleStat __instance, ref int xp)
+            {
+                int original = xp;
+                int result = original;
+                Safe.Run("HotBlood", () =>
+                {
+                    // SetXP outside any scope (anger's fill) or for another stat is left alone.
+                    GainScope scope = Scopes.Count > 0 ? Scopes.Peek() : null;
+                    if (scope == null || scope.Consumed || scope.Stat != __instance.Pointer) return;
+                    int gain = original - __instance.Xp;
+                    if (gain <= 0 || !Passives.Has(__instance, Passives.HotBlood)) return;
+                    result = __instance.Xp + gain * Plugin.Cfg.HotBloodMultiplier.Value;
+                    scope.Consumed = true;
+                    Plugin.Trace($"열혈: {Passives.Name(__instance.Owner)} XP +{gain} -> +{result - __instance.Xp}");
+                });
+                xp = result;
+            }
         }
     }
 }
