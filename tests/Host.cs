@@ -10,7 +10,7 @@ using ZephyrPassives;
 /// Loads the plug-in once per process, as BepInEx does, in a temporary folder whose config file
 /// already holds one edited value (Magic.CostRatio = 0.25).
 /// </summary>
-public sealed class Host
+public sealed class Host : IDisposable
 {
     public static readonly string Folder = Path.Combine(Path.GetTempPath(), "zephyr-tests-" + Guid.NewGuid().ToString("N"));
     public static readonly string ConfigPath = Path.Combine(Folder, "BepInEx", "config", Plugin.PluginGuid + ".cfg");
@@ -22,6 +22,17 @@ public sealed class Host
         File.WriteAllText(ConfigPath, "[Magic]\n\n## edited by the user\nCostRatio = 0.25\n");
         Directory.SetCurrentDirectory(Folder);
         new Plugin().Load();
+    }
+
+    public void Dispose() => Directory.Delete(Folder, true);
+
+    /// <summary>Runs action with one setting changed, as if the user had edited it.</summary>
+    public static void With<T>(BepInEx.Configuration.ConfigEntry<T> setting, T value, Action action)
+    {
+        T saved = setting.Value;
+        setting.Value = value;
+        try { action(); }
+        finally { setting.Value = saved; }
     }
 
     /// <summary>What the log gains while action runs.</summary>

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using Xunit;
 using ZeR;
 using ZephyrPassives;
@@ -26,5 +27,23 @@ public class LoadTests
         var game = new Game(Passives.HalfMagicCost);
         game.Player.SubMp(8);
         Assert.Equal(48, game.Player.Stat.Mp);
+    }
+
+    [Fact]
+    public void Trace_IsLoggedOnlyWhileLogTriggersIsOn()
+    {
+        var game = new Game(Passives.HalfMagicCost);
+        Assert.Contains("신의 축복: Hero MP 소모 8 -> 2", Host.LogOf(() => game.Player.SubMp(8)));
+        Host.With(Plugin.Cfg.LogTriggers, false, () => Assert.Equal("", Host.LogOf(() => game.Player.SubMp(8))));
+        Assert.Equal(46, game.Player.Stat.Mp);
+    }
+
+    [Fact]
+    public void SafeRun_LogsTheFirstFiveErrorsOfAPlace_AndTheGameGoesOn()
+    {
+        // A runner before InitializeBattle has no units: the anger rule fails on the missing player.
+        var runner = new BattleRunner();
+        string log = Host.LogOf(() => { for (int i = 0; i < 7; i++) runner.ProcessFrame(); });
+        Assert.Equal(5, Regex.Matches(log, @"\[BattleFrame\] System\.NullReferenceException").Count);
     }
 }
