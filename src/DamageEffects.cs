@@ -105,7 +105,7 @@ internal static class DamageEffects
         if (kind != HitKind.Magic && hit)
         {
             // 회복탄: 피해 대신 지능에 비례해 대상을 회복한다
-            if (Passives.TryWeaponEffect(att, "c_lheal", true, out _))
+            if (Passives.TryWeaponEffect(att, Passives.HealBullet, true, out _))
             {
                 // Heal is 1.4 x Int capped at the target's missing HP, e.g. Int 50 gives 70, but
                 // only 20 if the target is 20 below max.
@@ -114,7 +114,7 @@ internal static class DamageEffects
                 if (!sim) Plugin.Trace($"회복탄: {Passives.Name(att)} -> {Passives.Name(tgt)} 회복 {heal}");
             }
             // 언데드는 속성 없는 무기 피해를 받지 않는다
-            else if (Plugin.Cfg.UndeadImmunity.Value && Passives.Has(tgt, "a_undead") && attacker.WeaponElement == 0)
+            else if (Plugin.Cfg.UndeadImmunity.Value && Passives.Has(tgt, Passives.Undead) && attacker.WeaponElement == 0)
             {
                 if (!sim && d.Amount > 0) Plugin.Trace($"언데드: {Passives.Name(tgt)} 일반 무기 피해 {d.Amount} 무효");
                 d.Amount = 0;
@@ -122,7 +122,7 @@ internal static class DamageEffects
             else if (d.Critical)
             {
                 // 크리티컬 추가 피해: 대상의 현재 HP에 비율을 곱해 붙인다
-                if (Passives.TryWeaponEffect(att, "crihp-", false, out int hpRatio) && hpRatio > 0)
+                if (Passives.TryWeaponEffect(att, Passives.CriticalHpMinus, false, out int hpRatio) && hpRatio > 0)
                 {
                     // Long math avoids overflow on large HP, e.g. Hp 800 at 25% adds 200.
                     int extra = (int)((long)target.Hp * hpRatio / 100);
@@ -130,7 +130,7 @@ internal static class DamageEffects
                     if (!sim) Plugin.Trace($"크리티컬 추가 피해: {Passives.Name(att)} -> {Passives.Name(tgt)} +{extra} (현재 HP의 {hpRatio}%)");
                 }
                 // 일격필살: 남은 HP를 전부 날리지 않고 1만 남긴다
-                if (Passives.Has(att, "a_cri") && d.Amount < target.Hp - 1)
+                if (Passives.Has(att, Passives.Critical) && d.Amount < target.Hp - 1)
                 {
                     if (!sim) Plugin.Trace($"일격필살: {Passives.Name(att)} -> {Passives.Name(tgt)} 피해 {d.Amount} -> {target.Hp - 1} (HP 1)");
                     d.Amount = target.Hp - 1;
@@ -189,7 +189,7 @@ internal static class DamageEffects
         // 흡혈/훔치기: 마법 공격은 설정에 따라 발동한다
         if (dealt > 0 && (r.Kind != HitKind.Magic || Plugin.Cfg.DrainIncludesMagic.Value))
         {
-            if (Passives.Has(attacker, "a_vamp"))
+            if (Passives.Has(attacker, Passives.Vampire))
             {
                 // At least 1 HP is drained for any positive damage, e.g. 3 damage at ratio 0.1
                 // still heals 1.
@@ -197,7 +197,7 @@ internal static class DamageEffects
                 int healed = Heal(attacker, amount);
                 if (healed > 0) Plugin.Trace($"흡혈: {Passives.Name(attacker)} 피해 {dealt} -> HP +{healed}");
             }
-            if (Passives.Has(attacker, "a_steal"))
+            if (Passives.Has(attacker, Passives.Steal))
             {
                 Steal(attacker, target, dealt);
             }
@@ -215,7 +215,7 @@ internal static class DamageEffects
             var attackerStat = attacker.Stat;
 
             // 무기 회복: 최대 HP 비율만큼 회복
-            if (attackerStat != null && Passives.TryWeaponEffect(attacker, "userhp+", false, out int recoverRatio) && recoverRatio > 0)
+            if (attackerStat != null && Passives.TryWeaponEffect(attacker, Passives.UserHpPlus, false, out int recoverRatio) && recoverRatio > 0)
             {
                 // Integer math, e.g. MaxHp 250 at 10% heals 25; small ratios on low MaxHp round
                 // down to 0 and Heal skips them.
@@ -223,7 +223,7 @@ internal static class DamageEffects
                 if (amount > 0) Plugin.Trace($"무기 회복: {Passives.Name(attacker)} HP +{amount} (최대 HP의 {recoverRatio}%)");
             }
             // 무기 반동: 최대 HP 비율만큼 잃지만 HP 1은 남긴다
-            if (attackerStat != null && Passives.TryWeaponEffect(attacker, "userhp-", false, out int recoil) && recoil > 0)
+            if (attackerStat != null && Passives.TryWeaponEffect(attacker, Passives.UserHpMinus, false, out int recoil) && recoil > 0)
             {
                 // Capped at Hp - 1 so recoil never kills; at 1 HP the amount is 0 and nothing
                 // happens.
@@ -244,13 +244,13 @@ internal static class DamageEffects
         var tstat = target.Stat;
         bool changed = false;
         // 독
-        if (Passives.Has(attacker, "a_pois") && !StatusRules.IsImmune(target, StatusKind.Poison))
+        if (Passives.Has(attacker, Passives.PoisonAttack) && !StatusRules.IsImmune(target, StatusKind.Poison))
         {
             int duration = Plugin.Cfg.PoisonDuration.Value;
             if (tstat.Poison < duration) { tstat.Poison = duration; changed = true; Plugin.Trace($"독공격: {Passives.Name(attacker)} -> {Passives.Name(target)} 중독"); }
         }
         // 석화
-        if ((Passives.Has(attacker, "a_para") || Passives.TryWeaponEffect(attacker, "a_para", true, out _)) && !StatusRules.IsImmune(target, StatusKind.Stone))
+        if ((Passives.Has(attacker, Passives.Paralyze) || Passives.TryWeaponEffect(attacker, Passives.Paralyze, true, out _)) && !StatusRules.IsImmune(target, StatusKind.Stone))
         {
             int duration = Plugin.Cfg.ParalysisDuration.Value;
             if (tstat.Stone < duration) { tstat.Stone = duration; changed = true; Plugin.Trace($"마비: {Passives.Name(attacker)} -> {Passives.Name(target)} 석화"); }

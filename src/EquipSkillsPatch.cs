@@ -26,7 +26,7 @@ internal static class EquipSkillsPatch
                 AddOnce(skills, "k_bsk");
             var eventSkills = __instance.EventSkills;
             if (eventSkills != null && eventSkills.Contains(CriticalTypo))
-                AddOnce(skills, "a_cri");
+                AddOnce(skills, Passives.Critical);
             string mainID = __instance.GetEquipID(0);
             // Weapon a_ effects are added only when slot 0 starts with "2" and slot 1 with "3".
             if (mainID == null || !mainID.StartsWith("2")) return;

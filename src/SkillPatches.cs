@@ -67,7 +67,7 @@ internal static class GutsPatch
     {
         // Active stops a stat being boosted twice when damage calcs nest, which would compound the
         // multiplier.
-        if (stat == null || Active.Contains(stat.Pointer) || !Passives.Has(stat, "a_temp")) return;
+        if (stat == null || Active.Contains(stat.Pointer) || !Passives.Has(stat, Passives.Guts)) return;
         int hp = stat.Hp;
         // Dead units (Hp <= 0) get no boost; e.g. ratio 0.25 on MaxHp 400 boosts only at 100 HP or
         // less.
