@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using ZeR;
 
 namespace ZephyrPassives;

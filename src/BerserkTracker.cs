@@ -55,10 +55,10 @@ internal static class BattleState
 internal static class GameEvents
 {
     public static void StatusChanged(BattleUnitPlayer unit)
-        => ZREventBehaviour.SendZREvent<ZeR.ChangeStatEvent.OnChangeStatusEffect>(new ZeR.ChangeStatEvent.OnChangeStatusEffect(unit));
+        => ZREventBehaviour.SendZREvent<ChangeStatEvent.OnChangeStatusEffect>(new ChangeStatEvent.OnChangeStatusEffect(unit));
 
     public static void XpChanged(BattleUnitPlayer unit)
-        => ZREventBehaviour.SendZREvent<ZeR.ChangeStatEvent.OnChangeXp>(new ZeR.ChangeStatEvent.OnChangeXp(unit));
+        => ZREventBehaviour.SendZREvent<ChangeStatEvent.OnChangeXp>(new ChangeStatEvent.OnChangeXp(unit));
 }
 
 /// <summary>

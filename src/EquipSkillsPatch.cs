@@ -34,7 +34,7 @@ internal static class EquipSkillsPatch
             if (weaponID == null || !weaponID.StartsWith("3")) return;
             var map = DataManager.Instance?.WeaponDatas;
             if (map == null || !map.ContainsKey(weaponID)) return;
-            var effects = ((CommonData)map[weaponID])?.Effects;
+            var effects = map[weaponID]?.Effects;
             if (effects == null) return;
             for (int i = 0; i < effects.Count; i++)
             {

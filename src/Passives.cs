@@ -52,19 +52,19 @@ namespace ZephyrPassives
             Cache.Clear();
         }
 
-        public static bool Has(ZeR.BattleUnitPlayer unit, string skillId)
+        public static bool Has(BattleUnitPlayer unit, string skillId)
         {
             HashSet<string> skills = Get(unit);
             // A null unit or a missing set counts as not having the skill.
             return skills != null && skills.Contains(skillId);
         }
 
-        public static bool Has(ZeR.BattleUnitPlayer.BattleStat stat, string skillId)
+        public static bool Has(BattleUnitPlayer.BattleStat stat, string skillId)
         {
             return stat != null && Has(stat.Owner, skillId);
         }
 
-        private static HashSet<string> Get(ZeR.BattleUnitPlayer unit)
+        private static HashSet<string> Get(BattleUnitPlayer unit)
         {
             if (unit == null) return null;
 
@@ -76,7 +76,7 @@ namespace ZephyrPassives
                 return cached.Skills;
 
             HashSet<string> skills = new HashSet<string>();
-            ZeR.ZRGame.MemberData member = unit._memberData;
+            ZRGame.MemberData member = unit._memberData;
             // Party members use their event and equip skill lists. Enemies are read only when
             // ApplyToEnemies is on; otherwise the set stays empty.
             if (member != null)
@@ -86,7 +86,7 @@ namespace ZephyrPassives
             }
             else if (Plugin.Cfg.ApplyToEnemies.Value)
             {
-                ZeR.EnemyPartyData.EnemyData data = unit._enemyData;
+                EnemyPartyData.EnemyData data = unit._enemyData;
                 Il2CppStringArray skillList = data?.Skills;
                 if (skillList != null)
                 {
@@ -114,7 +114,7 @@ namespace ZephyrPassives
         {
             if (string.IsNullOrEmpty(weaponId)) return;
 
-            var weapons = ZeR.DataManager.Instance?.WeaponDatas;
+            var weapons = DataManager.Instance?.WeaponDatas;
             if (weapons == null || !weapons.ContainsKey(weaponId)) return;
 
             var effects = weapons[weaponId]?.Effects;
@@ -150,8 +150,8 @@ namespace ZephyrPassives
             value = 0;
             if (unit == null) return false;
 
-            ZeR.ZRGame.MemberData member = unit._memberData;
-            ZeR.EnemyPartyData.EnemyData enemyData = unit._enemyData;
+            ZRGame.MemberData member = unit._memberData;
+            EnemyPartyData.EnemyData enemyData = unit._enemyData;
             // Enemies are skipped unless ApplyToEnemies is on.
             if (member == null && (enemyData == null || !Plugin.Cfg.ApplyToEnemies.Value))
                 return false;
@@ -180,7 +180,7 @@ namespace ZephyrPassives
             value = 0;
             if (string.IsNullOrEmpty(weaponId)) return false;
 
-            var weapons = ZeR.DataManager.Instance?.WeaponDatas;
+            var weapons = DataManager.Instance?.WeaponDatas;
             if (weapons == null || !weapons.ContainsKey(weaponId)) return false;
 
             var effects = weapons[weaponId]?.Effects;
@@ -188,7 +188,7 @@ namespace ZephyrPassives
 
             for (int i = 0; i < effects.Count; i++)
             {
-                ZeR.CommonData.Effect effect = effects[i];
+                CommonData.Effect effect = effects[i];
                 if (effect != null && effect.ID == effectId)
                 {
                     value = effect.Value;
@@ -201,7 +201,7 @@ namespace ZephyrPassives
         /// <summary>
         /// Only equip slots 2 and 3 are checked for accessories.
         /// </summary>
-        public static bool IsEquippedAccessory(ZeR.ZRGame.MemberData member, string itemId)
+        public static bool IsEquippedAccessory(ZRGame.MemberData member, string itemId)
         {
             return member != null
                 && (member.GetEquipID(2) == itemId || member.GetEquipID(3) == itemId);
@@ -210,10 +210,10 @@ namespace ZephyrPassives
         /// <summary>
         /// Used for log text only. It falls back to the enemy ID, then to "?".
         /// </summary>
-        public static string Name(ZeR.BattleUnitPlayer unit)
+        public static string Name(BattleUnitPlayer unit)
         {
             if (unit == null) return "?";
-            ZeR.ZRGame.MemberData member = unit._memberData;
+            ZRGame.MemberData member = unit._memberData;
             if (member != null) return member.DialogueName;
             return unit._enemyData?.ID ?? "?";
         }

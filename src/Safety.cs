@@ -1,9 +1,3 @@
-using Il2CppInterop.Runtime;
-using HarmonyLib;
-using ZeR;
-using BepInEx.Logging;
-using ZephyrPassives;
-
 namespace ZephyrPassives
 {
     internal enum HitKind { Physical, Special, Magic }
