@@ -30,11 +30,11 @@ internal static class EquipSkillsPatch
             string mainID = __instance.GetEquipID(0);
             // Weapon a_ effects are added only when slot 0 starts with "2" and slot 1 with "3".
             if (mainID == null || !mainID.StartsWith("2")) return;
-            string weaponID = __instance.GetEquipID(1);
-            if (weaponID == null || !weaponID.StartsWith("3")) return;
+            string bulletID = __instance.GetEquipID(1);
+            if (bulletID == null || !bulletID.StartsWith("3")) return;
             var map = DataManager.Instance?.WeaponDatas;
-            if (map == null || !map.ContainsKey(weaponID)) return;
-            var effects = map[weaponID]?.Effects;
+            if (map == null || !map.ContainsKey(bulletID)) return;
+            var effects = map[bulletID]?.Effects;
             if (effects == null) return;
             for (int i = 0; i < effects.Count; i++)
             {
